@@ -16,7 +16,7 @@ namespace BuildingBlocks.Grpcs.Tools
         EquatableArray<MethodModel> Methods,
         EquatableArray<CtorParamModel> CtorParams,
         EquatableArray<ImpOverrideModel> ImpOverrides,
-        DiagnosticInfo? Diagnostic)
+        DiagnosticInfo? Diagnostic = null)
     {
         public Location? Location { get; init; }
 
