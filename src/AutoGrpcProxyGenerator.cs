@@ -251,6 +251,7 @@ public sealed class AutoGrpcProxyGenerator : IIncrementalGenerator
         sb.AppendLine($"{indent}    {{");
         sb.AppendLine($"{indent}        res.Status = (int)ex.StatusCode;");
         sb.AppendLine($"{indent}        var details = global::BuildingBlocks.Exceptions.Extensions.GetExceptionDetails(ex);");
+        sb.AppendLine($"{indent}        res.Title = details.Title;");
         sb.AppendLine($"{indent}        _logger.LogWarning(ex, \"{{StatusCode}} {{Errors}}\", ex.StatusCode, ex.Errors);");
         EmitDetailsBlock(sb, indent, "        ");
         sb.AppendLine($"{indent}    }}");
