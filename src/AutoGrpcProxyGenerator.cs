@@ -38,9 +38,8 @@ public sealed class AutoGrpcProxyGenerator : IIncrementalGenerator
 
         var attr = context.Attributes[0];
         var location = symbol.Locations.FirstOrDefault() ?? Location.None;
-        var attrEnable = attr.ConstructorArguments.Length >= 1
+        var enableBasePartial = attr.ConstructorArguments.Length >= 1
             && attr.ConstructorArguments[0].Value is bool b && b;
-        var enableBasePartial = attrEnable;
 
         // -- Locate the gRPC ServiceBase from the inheritance chain ------------------------------
         var serviceBase = symbol.GetServiceBaseType();
@@ -71,24 +70,24 @@ public sealed class AutoGrpcProxyGenerator : IIncrementalGenerator
         var impOverrides = symbol.GetImpOverrides(AutoGrpcImpProxyAttributeFqn);
 
         var baseType = symbol.BaseType ?? serviceBase;
-        var baseTypeNamespace = symbol.ContainingNamespace.IsGlobalNamespace
+        var classNamespace = symbol.ContainingNamespace.IsGlobalNamespace
             ? ""
             : symbol.ContainingNamespace.ToDisplayString();
-        var baseTypeName = symbol.Name;
-        var baseTypeMod = FormatModifiers(symbol);
-        var impBaseTypeDisplay = baseType.ToDisplayString(SymbolDisplayFormat.FullyQualifiedFormat);
-        var impBaseTypeNamespace = baseType.ContainingNamespace.IsGlobalNamespace
+        var className = symbol.Name;
+        var classModifiers = FormatModifiers(symbol);
+        var baseTypeDisplay = baseType.ToDisplayString(SymbolDisplayFormat.FullyQualifiedFormat);
+        var baseTypeNamespace = baseType.ContainingNamespace.IsGlobalNamespace
             ? ""
             : baseType.ContainingNamespace.ToDisplayString();
-        var impBaseTypeName = baseType.Name;
-        var impBaseMod = FormatModifiers(baseType);
-        var impBaseContainer = baseType.ContainingType?.Name;
-        var impBaseContainerMod = baseType.ContainingType is { } ct ? FormatModifiers(ct) : null;
+        var baseTypeSimpleName = baseType.Name;
+        var baseTypeModifiers = FormatModifiers(baseType);
+        var containingTypeName = baseType.ContainingType?.Name;
+        var containingTypeModifiers = baseType.ContainingType is { } containingType ? FormatModifiers(containingType) : null;
 
         return new GenerationModel(
-            baseTypeNamespace, baseTypeName, baseTypeMod,
-            impBaseTypeDisplay, impBaseTypeNamespace, impBaseTypeName, impBaseMod,
-            impBaseContainer, impBaseContainerMod,
+            classNamespace, className, classModifiers,
+            baseTypeDisplay, baseTypeNamespace, baseTypeSimpleName, baseTypeModifiers,
+            containingTypeName, containingTypeModifiers,
             enableBasePartial,
             new EquatableArray<MethodModel>(methods),
             ctorParams,
