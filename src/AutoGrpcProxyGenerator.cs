@@ -188,9 +188,9 @@ public sealed class AutoGrpcProxyGenerator : IIncrementalGenerator
         sb.AppendLine($"{indent}{{");
 
         // CtorParams stored as protected fields
-        foreach (var prop in model.CtorParams)
+        foreach (var param in model.CtorParams)
         {
-            sb.AppendLine($"{indent}    protected readonly {prop.TypeDisplay} {prop.FieldName} = {ParamName(prop.FieldName)};");
+            sb.AppendLine($"{indent}    protected readonly {param.TypeDisplay} {param.FieldName} = {ParamName(param.FieldName)};");
         }
 
         if (model.CtorParams.Count > 0) sb.AppendLine();
@@ -221,14 +221,12 @@ public sealed class AutoGrpcProxyGenerator : IIncrementalGenerator
     private static void EmitOverride(StringBuilder sb, MethodModel method, string indent)
     {
         var internalName = "Internal" + method.Name + "Async";
-        var resTypeName = method.ResponseType;
-        var reqTypeName = method.RequestType;
 
-        sb.AppendLine($"{indent}public override async global::System.Threading.Tasks.Task<{resTypeName}> {method.Name}(");
-        sb.AppendLine($"{indent}    {reqTypeName} request,");
+        sb.AppendLine($"{indent}public override async global::System.Threading.Tasks.Task<{method.ResponseType}> {method.Name}(");
+        sb.AppendLine($"{indent}    {method.RequestType} request,");
         sb.AppendLine($"{indent}    global::Grpc.Core.ServerCallContext context)");
         sb.AppendLine($"{indent}{{");
-        sb.AppendLine($"{indent}    var res = new {resTypeName}();");
+        sb.AppendLine($"{indent}    var res = new {method.ResponseType}();");
         sb.AppendLine($"{indent}    try");
         sb.AppendLine($"{indent}    {{");
         sb.AppendLine($"{indent}        res.Status = 200;");
@@ -293,7 +291,7 @@ public sealed class AutoGrpcProxyGenerator : IIncrementalGenerator
         string indent)
     {
         var internalName = "Internal" + method.Name + "Async";
-        var resTypeKeyword = string.IsNullOrEmpty(method.ResponseDataPropType)
+        var resType = string.IsNullOrEmpty(method.ResponseDataPropType)
             ? "global::System.Threading.Tasks.Task"
             : "global::System.Threading.Tasks.Task<" + method.ResponseDataPropType + ">";
 
@@ -308,7 +306,7 @@ public sealed class AutoGrpcProxyGenerator : IIncrementalGenerator
             .Replace("{ct}", "context.CancellationToken")
             .Trim();
 
-        sb.AppendLine($"{indent}protected {(isOverride ? "override" : "virtual")} async {resTypeKeyword} {internalName}(");
+        sb.AppendLine($"{indent}protected {(isOverride ? "override" : "virtual")} async {resType} {internalName}(");
         sb.AppendLine($"{indent}    {method.RequestType} request,");
         sb.AppendLine($"{indent}    global::Grpc.Core.ServerCallContext context)");
         sb.AppendLine($"{indent}{{");
