@@ -19,16 +19,16 @@ internal static class SymbolExtensions
 
     public static INamedTypeSymbol? GetServiceBaseType(this INamedTypeSymbol symbol)
     {
-        var b = symbol.BaseType;
-        while (b != null)
+        var baseType = symbol.BaseType;
+        while (baseType != null)
         {
             // Walks up from the direct base and returns the nearest ancestor whose name ends in
             // "Base". Only the name is checked, so any such class counts; null if none.
-            if (b.Name.EndsWith("Base", StringComparison.Ordinal))
+            if (baseType.Name.EndsWith("Base", StringComparison.Ordinal))
             {
-                return b;
+                return baseType;
             }
-            b = b.BaseType;
+            baseType = baseType.BaseType;
         }
 
         return null;
@@ -141,9 +141,9 @@ internal static class SymbolExtensions
         for (var i = 0; i < attrs.Length; i++)
         {
             var args = attrs[i].ConstructorArguments;
-            string paramName = (string)args[0].Value!;
-            string returnType = (string)args[1].Value!;
-            impOverrides[i] = new ImpOverrideModel(paramName, returnType);
+            string rpcMethod = (string)args[0].Value!;
+            string template = (string)args[1].Value!;
+            impOverrides[i] = new ImpOverrideModel(rpcMethod, template);
         }
 
         return new EquatableArray<ImpOverrideModel>(impOverrides);
