@@ -26,9 +26,9 @@ public sealed class AutoGrpcProxyGenerator : IIncrementalGenerator
             .ForAttributeWithMetadataName(AutoGrpcProxyAttributeFqn,
                 (node, _) => node is ClassDeclarationSyntax,
                 (ctx, ct) => Transform(ctx, ct))
-            .Where(model => model is not null)!;
+            .Where(model => model is not null);
 
-        context.RegisterSourceOutput(models!, Execute);
+        context.RegisterSourceOutput(models, Execute);
     }
 
     private static GenerationModel? Transform(GeneratorAttributeSyntaxContext context, CancellationToken cancellationToken)
